@@ -43,6 +43,7 @@ namespace ProtocolRiftLauncher
         [DataMember(Name = "coins")]   public int      Coins;
         [DataMember(Name = "profile")] public Profile  Profile;
         [DataMember(Name = "avatar")]  public string   Avatar;
+        [DataMember(Name = "email")]   public string   Email;
     }
 
     [DataContract]
@@ -104,6 +105,7 @@ namespace ProtocolRiftLauncher
 
         string Token;
         public string Username { get; private set; }
+        public string Email { get; private set; }
         public bool   LoggedIn  => Token != null;
         public bool   LoggedOut => Token == null;
         /// <summary>
@@ -143,7 +145,7 @@ namespace ProtocolRiftLauncher
         /// These strings must match the property names exactly, or bound controls silently stop
         /// updating.
         /// </summary>
-        void RaiseAll() => Raise("Username", "LoggedIn", "LoggedOut", "Initials", "Level", "LevelProgress",
+        void RaiseAll() => Raise("Username", "LoggedIn", "LoggedOut", "Initials", "Email", "Level", "LevelProgress",
                                  "LevelText", "Coins", "Ranks", "Avatar", "AvatarUrl", "Avatars");
 
         public string GameToken => Token;   // handed to the game before it launches
@@ -217,7 +219,7 @@ namespace ProtocolRiftLauncher
 
         void Forget()
         {
-            Token = null; Username = null; Last = null;
+            Token = null; Username = null; Email = null; Last = null;
             Level = 0; LevelProgress = 0; LevelText = ""; Coins = "";
             Ranks = new List<RankRow>();
             // Deleting a file that is absent does not throw. Any other failure is ignored, and the
@@ -231,6 +233,12 @@ namespace ProtocolRiftLauncher
             // The rank map is a plain JSON object keyed by mode id, hence the simple dictionary format.
             var S = new DataContractJsonSerializer(typeof(T), new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
             using (var M = new MemoryStream(Encoding.UTF8.GetBytes(Json))) return (T)S.ReadObject(M);
+        }
+
+        internal static string Json<T>(T Value)
+        {
+            var S = new DataContractJsonSerializer(typeof(T), new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
+            using (var M = new MemoryStream()) { S.WriteObject(M, Value); return Encoding.UTF8.GetString(M.ToArray()); }
         }
 
         // One API round trip; returns the HTTP status and body, throws when the server cannot be reached.
@@ -367,6 +375,7 @@ namespace ProtocolRiftLauncher
         {
             Profile P = W.Profile;
             Avatar = String.IsNullOrEmpty(W.Avatar) ? null : W.Avatar;
+            Email = W.Email;
             Avatars = new List<AvatarChoice>();
             // Picker rows come only from the catalogue, so the list stays empty until LoadAvatars
             // succeeds.
