@@ -21,7 +21,7 @@ namespace ProtocolRiftStandIn
 
     public class StandInUser
     {
-        public string Name, Password, Email, Avatar, InviteFrom;
+        public string Name, Password, Email, Terms, Avatar, InviteFrom;
         public string Status = "offline";
         public bool Banned;
         public int Coins, Level = 1, XpInLevel, XpForNext = 1000;
@@ -42,6 +42,7 @@ namespace ProtocolRiftStandIn
         public readonly string Url;
         public readonly string GamesFolder;
         public string Status = "ok";
+        public bool Unreachable;   // drops every connection, as a server that cannot be reached
         public readonly Dictionary<string, StandInUser> Users = new Dictionary<string, StandInUser>(StringComparer.OrdinalIgnoreCase);
         public readonly Dictionary<string, StandInUser> Tokens = new Dictionary<string, StandInUser>();
         public readonly List<StandInReport> Reports = new List<StandInReport>();
@@ -82,6 +83,7 @@ namespace ProtocolRiftStandIn
 
         void Handle(HttpListenerContext C)
         {
+            if (Unreachable) { C.Response.Abort(); return; }
             try
             {
                 string PathText = C.Request.Url.AbsolutePath;
@@ -209,7 +211,7 @@ namespace ProtocolRiftStandIn
             if (string.IsNullOrEmpty(Terms)) return Fail(400, "terms_required");
             if (Users.ContainsKey(Name)) return Fail(409, "username_taken");
             if (Users.Values.Any(U => string.Equals(U.Email, Email, StringComparison.OrdinalIgnoreCase))) return Fail(409, "email_taken");
-            var New = new StandInUser { Name = Name, Password = Password, Email = Email };
+            var New = new StandInUser { Name = Name, Password = Password, Email = Email, Terms = Terms };
             Users[Name] = New;
             return SignedIn(New);
         }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 using ProtocolRiftStandIn;
 using Xunit;
 
@@ -48,10 +49,10 @@ namespace ProtocolRiftLauncher.Tests
         // A name no earlier test has used.
         protected static string NewName(string Prefix = "p") => Prefix + ++Count + "_" + Guid.NewGuid().ToString("N").Substring(0, 6);
 
-        protected static string Registered(string Password = "password1")
+        protected static async Task<string> Registered()
         {
             string Name = NewName();
-            Assert.Null(Account.I.SignIn(Name, Password, true, Name + "@mail.test").Result);
+            Assert.Null(await Account.I.SignIn(Name, "password1", true, Name + "@mail.test"));
             return Name;
         }
     }
