@@ -9,45 +9,45 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+namespace System.Runtime.CompilerServices
+{
+    // Declared here because .NET Framework 4.8 lacks it; the compiler only needs the name.
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class ModuleInitializerAttribute : Attribute { }
+}
+
 namespace ProtocolRiftLauncher.Tests
 {
-    // Every test class derives from this: the first one starts the stand-in server and points the
-    // launcher's home and API at a fresh folder and at that server, before any project class loads.
+    // Every test class derives from this. When the test assembly loads, before any project class
+    // can, the launcher's home and API are pointed at a fresh folder and at the stand-in server.
     public abstract class Harness
     {
-        public static readonly string Home = Path.Combine(Path.GetTempPath(), "protocolrift-tests-" + Guid.NewGuid().ToString("N"));
-        public static readonly StandInServer Server = Start();
+        public static string Home { get; private set; }
+        public static StandInServer Server { get; private set; }
         static int Count;
 
-        // Explicit, so it runs before the first test object and with it the first project class.
-        static Harness() { }
-
-        static StandInServer Start()
+        [ModuleInitializer]
+        internal static void Start()
         {
+            Home = Path.Combine(Path.GetTempPath(), "protocolrift-tests-" + Guid.NewGuid().ToString("N"));
             var Probe = new TcpListener(IPAddress.Loopback, 0);
             Probe.Start();
             int Port = ((IPEndPoint)Probe.LocalEndpoint).Port;
             Probe.Stop();
             Directory.CreateDirectory(Home);
+            Server = new StandInServer(Port, Path.Combine(Home, "cdn"));
             Environment.SetEnvironmentVariable("PROTOCOLRIFT_HOME", Home);
-            var S = new StandInServer(Port, Path.Combine(Home, "cdn"));
-            Environment.SetEnvironmentVariable("PROTOCOLRIFT_API", S.Url);
-            return S;
+            Environment.SetEnvironmentVariable("PROTOCOLRIFT_API", Server.Url);
         }
 
-        protected Harness() => Reset();
-
-        // Kept out of the constructor: Mono initialises the classes a method uses when it compiles
-        // it, and the constructor compiles before the static constructor above has run.
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        static void Reset()
+        protected Harness()
         {
             Account.I.SignOut().Wait();
             Settings.Current.Language = "en";
         }
 
         // A name no earlier test has used.
-        protected static string NewName(string Prefix = "p") => Prefix + ++Count + "_" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        protected static string NewName() => "p" + ++Count + "_" + Guid.NewGuid().ToString("N").Substring(0, 6);
 
         protected static async Task<string> Registered()
         {

@@ -13,7 +13,7 @@ namespace ProtocolRiftLauncher.Tests
     public class UpdaterTests : Harness
     {
         static readonly string PrivateKey = Path.Combine(Home, "private.xml");
-        static readonly string PublicKey = KeyGen(PrivateKey);
+        internal static readonly string PublicKey = KeyGen(PrivateKey);
         static GameDef Game => Games.All[0];
         static string Cdn => Path.Combine(Home, "cdn", Game.Id);
         static readonly byte[] Pak = Enumerable.Range(0, 300000).Select(I => (byte)(I * 7)).ToArray();
