@@ -57,12 +57,13 @@ namespace ProtocolRiftLauncher
         // Compares the published version with the installed one.
         public async Task Check()
         {
-            string Have = new Updater(Folder, Game.BaseUrl).Installed();
+            var U = new Updater(Folder, Game.BaseUrl);
+            string Have = U.Installed();
             try
             {
                 Manifest M = await Updater.FetchManifest(Game.BaseUrl);
                 if (Have == null) Set(Next.Install, Loc.F("StatusNotInstalled", M.Version));
-                else if (Have == M.Version) Set(Next.Play, Loc.F("StatusReady", Have));
+                else if (U.UpToDate(M)) Set(Next.Play, Loc.F("StatusReady", Have));
                 else
                 {
                     Set(Next.Update, Loc.F("StatusUpdate", Have, M.Version));
