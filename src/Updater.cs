@@ -94,8 +94,8 @@ namespace ProtocolRiftLauncher
         public async Task Update(Manifest M, bool Verify, CancellationToken Cancel)
         {
             Directory.CreateDirectory(Dir);
-            Manifest Old = ReadInstalled();
-            var Listed = new HashSet<(string, long, string)>((Old?.Files ?? new List<ManifestFile>()).Select(F => (F.Path, F.Size, F.Sha256)));
+            List<ManifestFile> OldFiles = ReadInstalled()?.Files ?? new List<ManifestFile>();
+            var Listed = new HashSet<(string, long, string)>(OldFiles.Select(F => (F.Path, F.Size, F.Sha256)));
             Status(Loc.T("StatusVerifying"));
             var Todo = new List<ManifestFile>();
             foreach (ManifestFile F in M.Files)
@@ -153,7 +153,7 @@ namespace ProtocolRiftLauncher
 
             // Files of the previous version that this one no longer has.
             var Keep = new HashSet<string>(M.Files.Select(F => F.Path));
-            foreach (ManifestFile F in Old?.Files ?? new List<ManifestFile>())
+            foreach (ManifestFile F in OldFiles)
                 if (!Keep.Contains(F.Path)) File.Delete(Local(F.Path));
             RemoveEmptyFolders(Dir);
             File.WriteAllText(InstalledManifest, Account.Json(M));
