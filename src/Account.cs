@@ -84,8 +84,13 @@ namespace ProtocolRiftLauncher
         /// </summary>
         internal static readonly string Api =
             Environment.GetEnvironmentVariable("PROTOCOLRIFT_API") ?? "https://api.game-site.example";
-        const string RankIcons = "https://game-site.example/ranks/";
-        internal const string AvatarBase = "https://game-site.example/avatars/";
+        /// <summary>
+        /// PROTOCOLRIFT_SITE overrides the website that serves the avatar catalogue, the avatar
+        /// pictures and the rank badges.
+        /// </summary>
+        static readonly string Site = Environment.GetEnvironmentVariable("PROTOCOLRIFT_SITE") ?? "https://game-site.example";
+        static readonly string RankIcons = Site + "/ranks/";
+        internal static readonly string AvatarBase = Site + "/avatars/";
         /// <summary>
         /// A single shared client. A request that exceeds the 10 s timeout throws, and every caller
         /// of Call turns that into its offline or logged error.
@@ -422,7 +427,7 @@ namespace ProtocolRiftLauncher
             if (AvatarIds.Count > 0) return;
             try
             {
-                AvatarIds = Parse<List<string>>(await Http.GetStringAsync("https://game-site.example/avatars/list.json"));
+                AvatarIds = Parse<List<string>>(await Http.GetStringAsync(AvatarBase + "list.json"));
                 if (Last != null) Fill(Last);
             }
             catch (Exception Ex) { Log.Error("avatars list", Ex); }

@@ -1,8 +1,9 @@
 // STAND-IN SERVER. The game's own web API cannot be had here, so this small HTTP server on
 // 127.0.0.1 plays its part for the launcher's tests and for trying the launcher out. It keeps its
 // state in memory and does the real work of each call from its input: accounts, passwords and
-// tokens, friends, requests, blocks, presence, parties, whispers, support reports, news, and the
-// game files of a folder given at start (served under /games/<id>/ as the publisher lays them out).
+// tokens, friends, requests, blocks, presence, parties, whispers, support reports, news, the avatar
+// catalogue, and the game files of a folder given at start (served under /games/<id>/ as the
+// publisher lays them out).
 // Run on its own: dotnet run --project stubs/StandIn.csproj -- <port> [games folder]
 using System;
 using System.Collections.Generic;
@@ -48,6 +49,7 @@ namespace ProtocolRiftStandIn
         public readonly List<StandInReport> Reports = new List<StandInReport>();
         public readonly List<StandInMessage> Messages = new List<StandInMessage>();
         public readonly List<StandInNews> News = new List<StandInNews>();
+        public readonly List<string> Avatars = new List<string>();   // the avatar catalogue's ids
         readonly HttpListener Listener = new HttpListener();
         readonly object Gate = new object();
 
@@ -140,6 +142,7 @@ namespace ProtocolRiftStandIn
             {
                 case "GET /status": return (200, "{\"status\":" + Q(Status) + "}");
                 case "GET /news": return (200, "[" + string.Join(",", News.Select(N => "{\"title\":" + Q(N.Title) + ",\"date\":" + Q(N.Date) + ",\"link\":" + Q(N.Link) + "}")) + "]");
+                case "GET /avatars/list.json": return (200, "[" + string.Join(",", Avatars.Select(Q)) + "]");
                 case "POST /login": return Login(Arg("username"), Arg("password"));
                 case "POST /register": return Register(Arg("username"), Arg("password"), Arg("terms"), Arg("email"));
                 case "POST /support/report": return Report(Me?.Name ?? "", Arg("category"), Arg("text"), Arg("diagnostic"));

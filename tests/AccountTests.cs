@@ -112,6 +112,22 @@ namespace ProtocolRiftLauncher.Tests
             Assert.Equal(1.0, Account.I.LevelProgress);
         }
 
+        // The picker's rows come from the stand-in's catalogue. LoadAvatars fetches once a
+        // process, so no other test calls it.
+        [Fact]
+        public async Task AvatarCatalogueFillsThePicker()
+        {
+            Server.Avatars.AddRange(new[] { "fox", "owl" });
+            string Name = await Registered();
+            Server.Users[Name].Avatar = "owl";
+            await Account.I.Refresh();
+            await Account.I.LoadAvatars();
+            Assert.Equal(new[] { "fox|" + Server.Url + "/avatars/fox.png|False", "owl|" + Server.Url + "/avatars/owl.png|True" },
+                Account.I.Avatars.Select(A => A.Id + "|" + A.Url + "|" + A.Selected));
+            Assert.Null(await Account.I.SetAvatar("fox"));
+            Assert.Equal(new[] { true, false }, Account.I.Avatars.Select(A => A.Selected));
+        }
+
         [Fact]
         public async Task AvatarPickAndPasswordChange()
         {

@@ -19,7 +19,8 @@ namespace System.Runtime.CompilerServices
 namespace ProtocolRiftLauncher.Tests
 {
     // Every test class derives from this. When the test assembly loads, before any project class
-    // can, the launcher's home and API are pointed at a fresh folder and at the stand-in server.
+    // can, the launcher's home is pointed at a fresh folder, and its API and website at the
+    // stand-in server.
     public abstract class Harness
     {
         public static string Home { get; private set; }
@@ -38,6 +39,7 @@ namespace ProtocolRiftLauncher.Tests
             Server = new StandInServer(Port, Path.Combine(Home, "cdn"));
             Environment.SetEnvironmentVariable("PROTOCOLRIFT_HOME", Home);
             Environment.SetEnvironmentVariable("PROTOCOLRIFT_API", Server.Url);
+            Environment.SetEnvironmentVariable("PROTOCOLRIFT_SITE", Server.Url);
         }
 
         protected Harness()
