@@ -224,7 +224,8 @@ namespace ProtocolRiftLauncher
 
         void Forget()
         {
-            Token = null; Username = null; Email = null; Last = null;
+            Token = null; Username = null; Email = null; Last = null; Avatar = null;
+            Avatars = new List<AvatarChoice>();
             Level = 0; LevelProgress = 0; LevelText = ""; Coins = "";
             Ranks = new List<RankRow>();
             // Deleting a file that is absent does not throw. Any other failure is ignored, and the
@@ -361,7 +362,7 @@ namespace ProtocolRiftLauncher
                 var (Code, Body) = await Call(HttpMethod.Get, "/wallet");
                 if (Code == 401 || Code == 403) { Log.Info("account: session expired"); Forget(); return false; }
                 // Any other status keeps the current dashboard and the session.
-                if (Code != 200) return true;   // server hiccup: keep what we have
+                if (Code != 200) { RaiseAll(); return true; }   // server hiccup: keep what we have
                 Last = Parse<WalletReply>(Body);
                 Fill(Last);
                 return true;
