@@ -41,8 +41,8 @@ public partial class MainWindow : Window
     public MainWindow(bool StartHidden)
     {
         InitializeComponent();
-        LauncherVersionText.Text = "launcher 1.1.9";
-        AboutVersion.Text = Loc.F("LauncherVersion", "1.1.9");
+        LauncherVersionText.Text = "launcher " + App.Version;
+        AboutVersion.Text = Loc.F("LauncherVersion", App.Version);
 
         Library.ItemsSource = Sessions;
         GameSettings.ItemsSource = Sessions;
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
         Loaded += (_, __) => DrawFloor();
         Loc.I.PropertyChanged += (_, __) =>
         {
-            AboutVersion.Text = Loc.F("LauncherVersion", "1.1.9");
+            AboutVersion.Text = Loc.F("LauncherVersion", App.Version);
             BuildTrayMenu();
         };
         // Reselect the game the player had open last time.
