@@ -183,7 +183,7 @@ namespace ProtocolRiftLauncher
                 string[] Parts = Encoding.UTF8.GetString(Data).Split('\n');
                 // The format is "username\ntoken". It needs exactly two parts and a non-empty
                 // token, so a name containing a newline is also rejected.
-                return Parts.Length == 2 && Parts[1].Length > 0 ? ((string, string)?)(Parts[0], Parts[1]) : null;
+                return Parts.Length == 2 && Parts[1].Length > 0 ? (Parts[0], Parts[1]) : null;
             }
             catch { return null; }
         }
@@ -204,7 +204,7 @@ namespace ProtocolRiftLauncher
                 }
                 // Both values must be present. A token without a name, or a name without a token,
                 // is ignored.
-                return String.IsNullOrEmpty(User) || String.IsNullOrEmpty(Token) ? null : ((string, string)?)(User, Token);
+                return String.IsNullOrEmpty(User) || String.IsNullOrEmpty(Token) ? null : (User, Token);
             }
             catch { return null; }
         }
